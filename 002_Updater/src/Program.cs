@@ -98,7 +98,7 @@ namespace Updater
 
                 if(File.Exists(fileName))
                 {
-                    Process.Start(fileName, "Update gescheitert. " + e.Message);
+                    Process.Start(fileName, "\"Update gescheitert. " + e.Message + "\"");
                 }
             }
         }
