@@ -198,6 +198,7 @@ namespace Schnellstarter
 
         public bool Login(User user)
         {
+            currentUser = user;
 
             try
             {
@@ -483,7 +484,7 @@ namespace Schnellstarter
                 {
                     Dictionary<string, string> data = new Dictionary<string, string>
                     {
-                        {"userId", currentUser.ID },
+                        {"userId", currentUser?.ID },
                         {"osVersion", osVersion },
                         {"defaultBrowser", defaultBrowser},
                         {"authenticatorVersion", this.version },
