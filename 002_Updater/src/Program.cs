@@ -90,6 +90,10 @@ namespace Updater
                     string nextFile = Path.Combine(starterDir, file.Name);
                     if(file.Name != AppDomain.CurrentDomain.FriendlyName)
                     {
+                        if(File.Exists(nextFile))
+                        {
+                            File.Delete(nextFile);
+                        }
                         file.MoveTo(nextFile);
                     }
                 }

@@ -79,6 +79,31 @@ public sealed class UpdaterTests : IDisposable
         Assert.Matches(@"^\[Update gescheitert\. [^\[\]]+\]$", Assert.Single(StarterStarts()));
     }
 
+    [Fact]
+    public void ExtractionFailingMidwayPutsTheBackupBackOverTheExtractedFiles()
+    {
+        WriteRecordingStarter();
+        string oldStarter = File.ReadAllText(InApp("Schnellstarter.exe"));
+        // Uninstall.exe stays in the folder, so extracting it fails after Schnellstarter.exe is out.
+        File.WriteAllText(InApp("Uninstall.exe"), "uninstall");
+        var zip = new MemoryStream();
+        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+        {
+            foreach (string name in new[] { "Schnellstarter.exe", "Uninstall.exe" })
+            {
+                using var writer = new StreamWriter(archive.CreateEntry(name).Open());
+                writer.Write("new");
+            }
+        }
+
+        RunUpdater(200, zip.ToArray());
+
+        Assert.Equal(oldStarter, File.ReadAllText(InApp("Schnellstarter.exe")));
+        Assert.Equal("old", File.ReadAllText(InApp("old.txt")));
+        Assert.False(Directory.Exists(InApp("BACKUP")));
+        Assert.Matches(@"^\[Update gescheitert\. [^\[\]]+\]$", Assert.Single(StarterStarts()));
+    }
+
     private string InApp(string name) => Path.Combine(appDir, name);
 
     /// <summary>A Schnellstarter.exe that writes one line per start, each argument in brackets.</summary>
