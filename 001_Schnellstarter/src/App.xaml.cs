@@ -65,6 +65,8 @@ namespace Schnellstarter
                 }
             }
 
+            // Updater.exe lies beside Schnellstarter.exe, and the Updater is started in that folder
+            System.Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
             string currentDir = System.Environment.CurrentDirectory;
             string updaterTemp = currentDir + "\\UpdaterTemp.exe";
             if (File.Exists(updaterTemp))
@@ -119,7 +121,7 @@ namespace Schnellstarter
                 // program will be restarted after the update
                 if (File.Exists(updaterTemp))
                 {
-                    Process.Start(updaterTemp, this.urlDownloadUpdate + " " + appFile);
+                    Process.Start(updaterTemp, this.urlDownloadUpdate + " \"" + appFile + "\"");
                 }
                 
                 //close the current program
@@ -271,7 +273,7 @@ namespace Schnellstarter
                     };
             string json = JsonConvert.SerializeObject(data);
 
-            var credentials_base64_string = Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(json));
+            var credentials_base64_string = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(json));
             File.WriteAllText(credentialsFile, credentials_base64_string);
         }
 
@@ -294,7 +296,7 @@ namespace Schnellstarter
                 var json_base64_string = File.ReadAllText(credentialsFile);
 
                 byte[] data = System.Convert.FromBase64String(json_base64_string);
-                string decodedString = System.Text.Encoding.ASCII.GetString(data);
+                string decodedString = System.Text.Encoding.UTF8.GetString(data);
                 int i = decodedString.IndexOf("password");
 
                 char c = '\0';
@@ -498,7 +500,7 @@ namespace Schnellstarter
                 }
 
                 var response = (HttpWebResponse)request.GetResponse();
-
+                response.Close();
                 
             }
             catch (Exception e)
@@ -535,9 +537,13 @@ namespace Schnellstarter
 
                     if (newSettingsVersion != settings.settingsVersion)
                     {
-                        // Download new settings
-                        settings = downloadSettings();
-                        saveSettings(settings);
+                        // Download new settings; the old ones stay if that fails
+                        Settings newSettings = downloadSettings();
+                        if (newSettings != null)
+                        {
+                            settings = newSettings;
+                            saveSettings(settings);
+                        }
                     }
 
                     if (updateVersion != this.version && urlDownloadUpdate.Length > 0)
