@@ -39,8 +39,8 @@ namespace Schnellstarter
         public string errorReportId = "";
 
         private string appPath = System.Environment.GetEnvironmentVariable("LocalAppData") + @"\Schnellstarter";
-        private const string fileName = "credentials.dat";
-        private string credentialsFile = (System.Environment.GetEnvironmentVariable("LocalAppData") + @"\Schnellstarter") + "\\" + fileName;
+        private const string credentialsFileName = "credentials.dat";
+        private string credentialsFile = (System.Environment.GetEnvironmentVariable("LocalAppData") + @"\Schnellstarter") + "\\" + credentialsFileName;
         private const string settingsFileName = "settings.dat";
         private string settingsFile = (System.Environment.GetEnvironmentVariable("LocalAppData") + @"\Schnellstarter") + "\\" + settingsFileName;
         private string version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
@@ -228,14 +228,14 @@ namespace Schnellstarter
                 {
 
                     dynamic obj = JObject.Parse(streamReader.ReadToEnd());
-                    string command = obj.url;
-                    string options = obj.token;
+                    string loginUrl = obj.url;
+                    string token = obj.token;
                     this.urlValidateLoginOK = obj.validateUrl;
                     this.errorReportId = obj.errorReportId;
 
                     //login via internet browser
                     Uri loginUri;
-                    if (!Uri.TryCreate(command + options, UriKind.Absolute, out loginUri)
+                    if (!Uri.TryCreate(loginUrl + token, UriKind.Absolute, out loginUri)
                         || (loginUri.Scheme != Uri.UriSchemeHttp && loginUri.Scheme != Uri.UriSchemeHttps))
                     {
                         throw new Exception("Ungültige Login-Adresse.");
