@@ -224,7 +224,7 @@ namespace Schnellstarter
                 }
 
 
-                using (var streamReader = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream()))
+                using (var streamReader = new StreamReader(request.GetResponse().GetResponseStream()))
                 {
 
                     dynamic obj = JObject.Parse(streamReader.ReadToEnd());
@@ -389,9 +389,8 @@ namespace Schnellstarter
 
         public Settings downloadSettings()
         {
-            string urlRequestSettings = urlSettings;
-            Console.WriteLine("Downloading Settings: " + urlRequestSettings);
-            WebRequest request = WebRequest.Create(urlRequestSettings);
+            Console.WriteLine("Downloading Settings: " + urlSettings);
+            WebRequest request = WebRequest.Create(urlSettings);
             request.Timeout = 5000;
             try
             {
@@ -499,7 +498,7 @@ namespace Schnellstarter
                     streamWriter.Write(json);
                 }
 
-                var response = (HttpWebResponse)request.GetResponse();
+                var response = request.GetResponse();
                 response.Close();
                 
             }
