@@ -46,9 +46,9 @@ namespace Updater
 
                 if(File.Exists(starterPath))
                 {
-                    DirectoryInfo uninstallDir = new DirectoryInfo(starterDir);
+                    DirectoryInfo starterDirInfo = new DirectoryInfo(starterDir);
                     Directory.CreateDirectory(starterDir + "\\BACKUP");
-                    foreach (FileInfo file in uninstallDir.GetFiles())
+                    foreach (FileInfo file in starterDirInfo.GetFiles())
                     {
                         string nextFile = Path.Combine(starterDir + "\\BACKUP", file.Name);
                         if(file.Name != AppDomain.CurrentDomain.FriendlyName && !(file.Name.Contains(".zip")) && !(file.Name.Equals("Uninstall.exe")))
